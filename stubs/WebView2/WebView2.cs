@@ -38,10 +38,10 @@ namespace Microsoft.Web.WebView2.WinForms
             page.Controls.Clear();
             MatchCollection anchors = Regex.Matches(html, "<a\\s([^>]*?)href\\s*=\\s*[\"']([^\"']*)[\"']([^>]*)>(.*?)</a>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             if (anchors.Count == 0)
-                page.Controls.Add(new Label { Text = WebUtility.HtmlDecode(Regex.Replace(html, "<[^>]*>", "")), AutoSize = true });
+                page.Controls.Add(new Label { Text = PlainText(html), AutoSize = true });
             foreach (Match anchor in anchors)
             {
-                LinkLabel link = new LinkLabel { Text = WebUtility.HtmlDecode(Regex.Replace(anchor.Groups[4].Value, "<[^>]*>", "")).Trim(), AutoSize = true };
+                LinkLabel link = new LinkLabel { Text = PlainText(anchor.Groups[4].Value).Trim(), AutoSize = true };
                 Uri target = new Uri(address, WebUtility.HtmlDecode(anchor.Groups[2].Value));
                 bool blank = Regex.IsMatch(anchor.Groups[1].Value + anchor.Groups[3].Value, "target\\s*=\\s*[\"']?_blank", RegexOptions.IgnoreCase);
                 link.LinkClicked += delegate
@@ -51,6 +51,11 @@ namespace Microsoft.Web.WebView2.WinForms
                 };
                 page.Controls.Add(link);
             }
+        }
+
+        private static string PlainText(string html)
+        {
+            return WebUtility.HtmlDecode(Regex.Replace(html, "<[^>]*>", ""));
         }
 
         /// <summary>
