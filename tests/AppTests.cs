@@ -26,14 +26,15 @@ namespace EllaNia.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(installed));
             File.Copy(typeof(App).Assembly.Location, installed);
             string loader = Path.Combine(data, "WebView2Loader.dll");
+            string browser = Path.Combine(data, "WebView2");
             try
             {
-                Start(home, installed);
+                Start(home, installed, browser);
                 Assert.Equal(App.Resource("WebView2Loader.dll"), File.ReadAllBytes(loader));
                 byte[] same = new byte[new FileInfo(loader).Length];
                 File.WriteAllBytes(loader, same);
-                Directory.Delete(Path.Combine(data, "WebView2"));
-                Start(home, installed);
+                Directory.Delete(browser);
+                Start(home, installed, browser);
                 Assert.Equal(same, File.ReadAllBytes(loader));
             }
             finally
@@ -44,7 +45,7 @@ namespace EllaNia.Tests
 
         // Runs the exe under Mono with the stand-ins until its browser has made its data folder,
         // which it does after the loader step.
-        private static void Start(string home, string exe)
+        private static void Start(string home, string exe, string browser)
         {
             string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
             ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false };
@@ -54,7 +55,6 @@ namespace EllaNia.Tests
             psi.EnvironmentVariables["MONO_PATH"] = AppDomain.CurrentDomain.BaseDirectory;
             using (Process process = Process.Start(psi))
             {
-                string browser = Path.Combine(home, ".local", "share", "ELLANIA", "WebView2");
                 for (int i = 0; i < 300 && !Directory.Exists(browser) && !process.HasExited; i++) Thread.Sleep(100);
                 if (!process.HasExited) process.Kill();
                 Assert.True(Directory.Exists(browser));
