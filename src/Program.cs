@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -36,12 +37,17 @@ namespace EllaNia
         {
             // Registered before anything else so assemblies embedded as resources, such as the
             // WebView2 ones, resolve when MainForm is first used. Returning null leaves the normal
-            // load failure in place.
+            // load failure in place. Each assembly is loaded once and handed to every later request.
+            Dictionary<string, Assembly> loaded = new Dictionary<string, Assembly>();
             AppDomain.CurrentDomain.AssemblyResolve += delegate(object s, ResolveEventArgs e)
             {
                 string file = new AssemblyName(e.Name).Name + ".dll";
-                byte[] bytes = Resource(file);
-                return bytes == null ? null : Assembly.Load(bytes);
+                if (!loaded.ContainsKey(file))
+                {
+                    byte[] bytes = Resource(file);
+                    loaded[file] = bytes == null ? null : Assembly.Load(bytes);
+                }
+                return loaded[file];
             };
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
