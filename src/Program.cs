@@ -223,16 +223,13 @@ namespace EllaNia
             e.Cancel = true;
             closing = true;
             Hide();
-            CoreWebView2Environment core = web.CoreWebView2.Environment;
             Timer fallback = new Timer { Interval = 5000 };
-            EventHandler<object> exited = null;
-            exited = delegate
+            web.CoreWebView2.Environment.BrowserProcessExited += delegate
             {
                 // BeginInvoke defers Close until this event handler has returned; the 5-second
                 // timer closes the form anyway if the exit event never arrives.
                 BeginInvoke(new Action(delegate { fallback.Stop(); Close(); }));
             };
-            core.BrowserProcessExited += (s, a) => exited(s, a);
             fallback.Tick += delegate { fallback.Stop(); Close(); };
             fallback.Start();
             web.Dispose();
